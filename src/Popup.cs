@@ -8,6 +8,7 @@ using Timer = System.Windows.Forms.Timer;
 
 namespace DorroDor
 {
+  using J = DictionaryReader;
   // The whole popup: a small borderless window pinned above the tray.
   //  - Mode 1 (Lookup): "Customer's phone number?" + number keypad + FIND button
   //  - Mode 2 (Checkin): the customer answer from the server (name / reward
@@ -188,7 +189,7 @@ namespace DorroDor
       SuspendLayout();
       // Controls are disposed as well as removed, so each redraw does not leak window handles and
       // fonts.
-      foreach (Control c in Controls) c.Dispose();
+      for (int i = Controls.Count - 1; i >= 0; i--) Controls[i].Dispose();
       Controls.Clear();
       // The references are cleared so Typed never updates a disposed control from an earlier
       // layout.
@@ -505,7 +506,7 @@ namespace DorroDor
       // this message.
       mode = Mode.None;
       SuspendLayout();
-      foreach (Control c in Controls) c.Dispose();
+      for (int i = Controls.Count - 1; i >= 0; i--) Controls[i].Dispose();
       Controls.Clear();
       L(text, 15f, FontStyle.Bold, App.Ok, App.S(12), App.S(12), Width - App.S(24), App.S(70), ContentAlignment.MiddleCenter);
       Height = App.S(94);

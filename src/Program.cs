@@ -75,6 +75,7 @@ namespace DorroDor
         /// Math.Round rounds halves to even. At Dpi 1.25, Scale(14) = 17.5, which becomes 18.
         /// </summary>
         public static int Scale(double v) { return (int)Math.Round(v * Dpi); }
+        public static int S(double v) { return Scale(v); }
 
         public static readonly Color Brand = Color.FromArgb(31, 111, 235);
         public static readonly Color Ok = Color.FromArgb(26, 143, 76);
@@ -459,7 +460,7 @@ namespace DorroDor
             this.onKey = onKey;
             // Creates a hidden message-only style window whose handle receives the hotkey
             // messages.
-            CreateHandle(new CreateParams());
+            CreateHandle(new CreateParams { Caption = "" });
             // MOD_NOREPEAT keeps a held key from firing repeatedly. Keys.None skips registration.
             // A failed registration, for example when the key is already taken system-wide, leaves
             // IsRegistered false.

@@ -8,6 +8,7 @@ using System.Windows.Forms;
 
 namespace DorroDor
 {
+    using J = DictionaryReader;
     // The tray star and the threads behind it: one watches the server for
     // customers checking in (long-poll), another carries over sales saved
     // while the connection was down.
