@@ -67,19 +67,20 @@ namespace RewardsStandIn
         {
             var s = new RewardsServer(Read(args.Length > 0 ? args[0] : "rewards.ini"));
             s.Start();
-            Console.WriteLine("Rewards stand-in on http://127.0.0.1:" + s.Port + "/owner - counter code " + s.Setting("code"));
+            Console.WriteLine("Rewards stand-in on " + s.Url + "/owner - counter code " + s.Setting("code"));
             Thread.Sleep(Timeout.Infinite);
         }
 
         public string Setting(string k) { string v; return Settings.TryGetValue(k, out v) ? v : ""; }
         public int Port { get { return int.Parse(Setting("port")); } }
+        public string Url { get { return "http://127.0.0.1:" + Port; } }
         double Need { get { return double.Parse(Setting("need"), CultureInfo.InvariantCulture); } }
         string Stamp { get { return run + "-" + changes; } }
 
         public void Start()
         {
             listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
+            listener.Prefixes.Add(Url + "/");
             listener.Start();
             var l = listener;
             new Thread(delegate()
@@ -110,10 +111,11 @@ namespace RewardsStandIn
                     if (ctx.Request.HttpMethod == "POST")
                     {
                         var f = Form(text);
+                        string name = Get(f, "name").Trim();
                         lock (gate)
                         {
                             var c = Find(Get(f, "phone"));
-                            if (Get(f, "name").Trim() != "") c.Name = Get(f, "name").Trim();
+                            if (name != "") c.Name = name;
                             Open(c);
                         }
                         ctx.Response.Redirect("/owner");

@@ -17,7 +17,7 @@ namespace DorroDor.Tests
     class Desk : IDisposable
     {
         public readonly RewardsServer Server;
-        public readonly string Url, Dir = Path.Combine(Path.GetTempPath(), "desk-" + Guid.NewGuid().ToString("N"));
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "desk-" + Guid.NewGuid().ToString("N"));
         public TrayApp Tray;
 
         // Long-polls of the trays of earlier tests still hold pool threads until they time out.
@@ -26,9 +26,8 @@ namespace DorroDor.Tests
         public Desk(string token = null, string code = "123456", string counter = "Front")
         {
             Server = Stand(code, counter);
-            Url = "http://127.0.0.1:" + Server.Port;
             Directory.CreateDirectory(Dir);
-            File.WriteAllText(Path.Combine(Dir, "config.ini"), "server=" + Url + "\ntoken=" + (token ?? Pair(Url, code)) +
+            File.WriteAllText(Path.Combine(Dir, "config.ini"), "server=" + Server.Url + "\ntoken=" + (token ?? Pair(Server.Url, code)) +
                 "\nstore=Corner Cafe\ncounter=" + counter + "\nhotkey=F9\n");
             Tray = new TrayApp(Path.Combine(Dir, "config.ini"));
         }
@@ -61,10 +60,10 @@ namespace DorroDor.Tests
         }
 
         // A customer checks in on the owner page.
-        public void CheckIn(string phone, string name)
+        public static void CheckIn(RewardsServer server, string phone, string name)
         {
             using (var w = new WebClient())
-                w.UploadValues(Url + "/owner/checkin", new NameValueCollection { { "phone", phone }, { "name", name } });
+                w.UploadValues(server.Url + "/owner/checkin", new NameValueCollection { { "phone", phone }, { "name", name } });
         }
 
         public static void Pump(Func<bool> done, int seconds = 10)
@@ -112,7 +111,7 @@ namespace DorroDor.Tests
         public void PairingWithTheCounterCodeGivesATokenTheServerAccepts()
         {
             var s = Desk.Stand("654321", "Front");
-            string url = "http://127.0.0.1:" + s.Port;
+            string url = s.Url;
             try
             {
                 string token = Desk.Pair(url, "654321");
@@ -129,7 +128,7 @@ namespace DorroDor.Tests
         {
             using (var d = new Desk())
             {
-                d.CheckIn("5550001111", "Ana");
+                Desk.CheckIn(d.Server, "5550001111", "Ana");
                 Desk.Pump(() => d.Shows("Ana"));
                 d.Tap("1", "2", ".", "5", "0", "SAVE VISIT");
                 var c = d.Server.Customers["5550001111"];
@@ -146,7 +145,7 @@ namespace DorroDor.Tests
             {
                 var c = d.Server.Find("5550002222");
                 c.Visits = 5; c.Progress = 5;
-                d.CheckIn("5550002222", "Bo");
+                Desk.CheckIn(d.Server, "5550002222", "Bo");
                 Desk.Pump(() => d.Shows("★ REWARD READY: Free coffee"));
                 d.Tap("REWARD GIVEN");
                 Desk.Pump(() => d.Shows("✔ Free coffee given (tap to change)"));
@@ -177,7 +176,7 @@ namespace DorroDor.Tests
         {
             using (var d = new Desk())
             {
-                d.CheckIn("5550004444", "Cy");
+                Desk.CheckIn(d.Server, "5550004444", "Cy");
                 Desk.Pump(() => d.Shows("Cy"));
                 d.Tap("×");
                 Desk.Pump(() => !d.Server.Checkins[0].Open);
@@ -191,7 +190,7 @@ namespace DorroDor.Tests
         {
             using (var d = new Desk())
             {
-                d.CheckIn("5550005555", "Di");
+                Desk.CheckIn(d.Server, "5550005555", "Di");
                 Desk.Pump(() => d.Shows("Di"));
                 d.Server.Stop();
                 d.Tap("7", "SAVE VISIT");
@@ -224,7 +223,7 @@ namespace DorroDor.Tests
             using (var d = new Desk())
             {
                 var other = Desk.Stand("222222", "Back");
-                string url = "http://127.0.0.1:" + other.Port;
+                string url = other.Url;
                 try
                 {
                     var fill = new System.Windows.Forms.Timer { Interval = 300 };
@@ -245,9 +244,7 @@ namespace DorroDor.Tests
                     Assert.Equal("Back", d.Tray.CounterName);
                     Assert.Contains("store=Corner Cafe", File.ReadAllText(Path.Combine(d.Dir, "config.ini")));
                     d.Server.Stop();
-                    other.Find("5550006666").Name = "Ed";
-                    using (var w = new WebClient())
-                        w.UploadValues(url + "/owner/checkin", new NameValueCollection { { "phone", "5550006666" } });
+                    Desk.CheckIn(other, "5550006666", "Ed");
                     Desk.Pump(() => d.Shows("Ed"), 40);
                 }
                 finally { other.Stop(); }
