@@ -172,10 +172,14 @@ namespace DorroDor
                     Thread.Sleep(2000);
                     continue;
                 }
+                string token = Token;
                 try
                 {
                     Dictionary<string, object> resp = Api.Call(Server,
-                        "/api/pc/wait?have=" + Uri.EscapeDataString(stamp), null, Token, 40000);
+                        "/api/pc/wait?have=" + Uri.EscapeDataString(stamp), null, token, 40000);
+                    // An answer for the token of an earlier pairing is dropped, so the stamp that
+                    // PairAgain() cleared stays cleared.
+                    if (token != Token) continue;
                     // The stamp from this answer is sent as "have" next time; an empty stamp asks
                     // for the current state from scratch.
                     stamp = J.Str(resp, "stamp");
@@ -235,6 +239,7 @@ namespace DorroDor
                 }
                 if (all.Length == 0) continue;
                 List<string> keep = new List<string>();
+                bool sent = false;
                 foreach (string line in all)
                 {
                     string[] p = line.Split('|');
@@ -249,8 +254,11 @@ namespace DorroDor
                             { "total", double.Parse(p[1], App.Inv) },
                             { "rewardGiven", p[2] == "1" }
                         }, Token, 15000);
+                        sent = true;
                     }
-                    catch (ApiError) { }          // the server refused this one for good - do not retry forever
+                    // A refused token (401) or a server failure (5xx) is tried again next round; any
+                    // other refusal is for good.
+                    catch (ApiError e) { if (e.Code == 401 || e.Code >= 500) keep.Add(line); }
                     catch (Exception) { keep.Add(line); }   // still offline: next round
                 }
                 // The file may have grown while we were working outside the lock;
@@ -266,7 +274,7 @@ namespace DorroDor
                 }
                 // A send that went through proves the connection is back, so the star turns
                 // connected even before the next long-poll answers.
-                if (keep.Count < all.Length) Ui(delegate { SetStatus(true); });
+                if (sent) Ui(delegate { SetStatus(true); });
             }
         }
     }

@@ -196,7 +196,13 @@ namespace DorroDor.Tests
                 d.Tap("7", "SAVE VISIT");
                 Desk.Pump(() => d.Shows("SAVED - will send when the internet is back"));
                 Assert.Equal("1|7.00|0", File.ReadAllText(Path.Combine(d.Dir, "offline_queue.txt")).Trim());
+                // The server comes back having forgotten this computer: the refused sale stays queued.
+                d.Server.Devices.Remove(d.Tray.Token);
                 d.Server.Start();
+                Desk.Pump(() => d.Icon.Text == "DorroDor - NOT PAIRED", 20);
+                int asked = d.Server.Asked;
+                Desk.Pump(() => d.Server.Asked > asked, 30);
+                ((Config)Desk.Field(d.Tray, "cfg")).Set("token", Desk.Pair(d.Server.Url, "123456"));
                 var c = d.Server.Customers["5550005555"];
                 Desk.Pump(() => c.Visits == 1, 30);
                 Assert.Equal(7, c.Spent);
