@@ -40,7 +40,7 @@ namespace DorroDor
       BackColor = Color.White;
       KeyPreview = true;
       Font = new Font("Segoe UI", 11.0f);
-      Width = App.S(380);
+      Width = App.Scale(380);
       topTimer = new Timer { Interval = 2000 };
       topTimer.Tick += delegate
       {
@@ -50,8 +50,8 @@ namespace DorroDor
       KeyPress += OnKeyPress;
       Paint += delegate(object s, PaintEventArgs e)
       {
-        using (Pen pen = new Pen(App.Brand, App.S(3)))
-          e.Graphics.DrawRectangle(pen, App.S(1), App.S(1), Width - App.S(3), Height - App.S(3));
+        using (Pen pen = new Pen(App.Brand, App.Scale(3)))
+          e.Graphics.DrawRectangle(pen, App.Scale(1), App.Scale(1), Width - App.Scale(3), Height - App.Scale(3));
       };
     }
 
@@ -168,9 +168,9 @@ namespace DorroDor
     // 3x4 keypad; returns the y just below it
     int Keypad(int y, string[] keys, Action<string> press)
     {
-      int pad = App.S(12), gap = App.S(6);
+      int pad = App.Scale(12), gap = App.Scale(6);
       int cellW = (Width - pad * 2 - gap * 3) / 4;
-      int cellH = App.S(44);
+      int cellH = App.Scale(44);
       for (int i = 0; i < keys.Length; i++)
       {
         string k = keys[i];
@@ -195,29 +195,29 @@ namespace DorroDor
       // layout.
       saveBtn = null; findBtn = null; phoneBox = null; totalBox = null;
 
-      int W = Width, pad = App.S(12), cw = W - pad * 2;
+      int W = Width, pad = App.Scale(12), cw = W - pad * 2;
 
       // header bar
-      Panel header = new Panel { BackColor = App.Brand, Bounds = new Rectangle(0, 0, W, App.S(42)) };
+      Panel header = new Panel { BackColor = App.Brand, Bounds = new Rectangle(0, 0, W, App.Scale(42)) };
       Controls.Add(header);
       Label title = new Label
       {
         Text = "★ REWARDS - " + app.CounterName, ForeColor = Color.White,
         Font = new Font("Segoe UI", 11.5f, FontStyle.Bold),
-        Bounds = new Rectangle(pad, 0, W - App.S(70), App.S(42)),
+        Bounds = new Rectangle(pad, 0, W - App.Scale(70), App.Scale(42)),
         TextAlign = ContentAlignment.MiddleLeft, UseMnemonic = false
       };
       header.Controls.Add(title);
-      B("×", App.Brand, Color.White, W - App.S(48), 0, App.S(48), App.S(42), CloseByCashier, 16, header);
+      B("×", App.Brand, Color.White, W - App.Scale(48), 0, App.Scale(48), App.Scale(42), CloseByCashier, 16, header);
 
-      int y = App.S(52);
+      int y = App.Scale(52);
 
       if (mode == Mode.Lookup)
       {
-        L("Type the customer's phone number", 10.5f, FontStyle.Regular, App.Muted, pad, y, cw, App.S(24), ContentAlignment.MiddleLeft);
-        y += App.S(26);
-        phoneBox = L("", 20f, FontStyle.Bold, App.Ink, pad, y, cw, App.S(44), ContentAlignment.MiddleCenter);
-        y += App.S(50);
+        L("Type the customer's phone number", 10.5f, FontStyle.Regular, App.Muted, pad, y, cw, App.Scale(24), ContentAlignment.MiddleLeft);
+        y += App.Scale(26);
+        phoneBox = L("", 20f, FontStyle.Bold, App.Ink, pad, y, cw, App.Scale(44), ContentAlignment.MiddleCenter);
+        y += App.Scale(50);
         int keyY = y;
         string[] keys = { "7", "8", "9", "BK", "4", "5", "6", "CLR", "1", "2", "3", "0" };
         y = Keypad(keyY, keys, delegate(string k)
@@ -226,8 +226,8 @@ namespace DorroDor
           else { if (phone.Length < 10) phone = phone + k; }
           Typed();
         });
-        findBtn = B(busy ? "LOOKING UP..." : "FIND", App.Brand, Color.White, pad, y + App.S(4), cw, App.S(52), Find, 13, null);
-        y += App.S(62);
+        findBtn = B(busy ? "LOOKING UP..." : "FIND", App.Brand, Color.White, pad, y + App.Scale(4), cw, App.Scale(52), Find, 13, null);
+        y += App.Scale(62);
       }
       else if (mode == Mode.Checkin && ck != null)
       {
@@ -239,29 +239,29 @@ namespace DorroDor
         double have = J.Num(ck, "have"), need = Math.Max(1, J.Num(ck, "need")), left = J.Num(ck, "left");
 
         // who
-        L(name != "" ? name : (isNew ? "NEW CUSTOMER" : "CUSTOMER"), 17, FontStyle.Bold, App.Ink, pad, y, cw, App.S(32), ContentAlignment.MiddleLeft);
-        y += App.S(32);
-        L(App.Phone(J.Str(ck, "phone")) + (isNew ? "   - first visit" : ""), 11, FontStyle.Regular, App.Muted, pad, y, cw, App.S(24), ContentAlignment.MiddleLeft);
-        y += App.S(30);
+        L(name != "" ? name : (isNew ? "NEW CUSTOMER" : "CUSTOMER"), 17, FontStyle.Bold, App.Ink, pad, y, cw, App.Scale(32), ContentAlignment.MiddleLeft);
+        y += App.Scale(32);
+        L(App.Phone(J.Str(ck, "phone")) + (isNew ? "   - first visit" : ""), 11, FontStyle.Regular, App.Muted, pad, y, cw, App.Scale(24), ContentAlignment.MiddleLeft);
+        y += App.Scale(30);
 
         // visits + spent
-        int bw = (cw - App.S(8)) / 2;
-        Panel p1 = new Panel { BackColor = App.Soft, Bounds = new Rectangle(pad, y, bw, App.S(58)) };
-        Panel p2 = new Panel { BackColor = App.Soft, Bounds = new Rectangle(pad + bw + App.S(8), y, bw, App.S(58)) };
+        int bw = (cw - App.Scale(8)) / 2;
+        Panel p1 = new Panel { BackColor = App.Soft, Bounds = new Rectangle(pad, y, bw, App.Scale(58)) };
+        Panel p2 = new Panel { BackColor = App.Soft, Bounds = new Rectangle(pad + bw + App.Scale(8), y, bw, App.Scale(58)) };
         Controls.Add(p1); Controls.Add(p2);
         p1.Controls.Add(new Label { Text = J.Num(ck, "visits").ToString("0", App.Inv) + "\nvisits", Font = new Font("Segoe UI", 12, FontStyle.Bold), Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, ForeColor = App.Ink });
         p2.Controls.Add(new Label { Text = App.Money(J.Num(ck, "spent")) + "\nspent", Font = new Font("Segoe UI", 12, FontStyle.Bold), Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, ForeColor = App.Ink });
-        y += App.S(66);
+        y += App.Scale(66);
 
         // progress
-        Bar bar = new Bar { Value = have / need, Bounds = new Rectangle(pad, y, cw, App.S(14)) };
+        Bar bar = new Bar { Value = have / need, Bounds = new Rectangle(pad, y, cw, App.Scale(14)) };
         Controls.Add(bar);
-        y += App.S(18);
+        y += App.Scale(18);
         string progress = (mode2 == "visits" ? have.ToString("0", App.Inv) + " of " + need.ToString("0", App.Inv) + " visits" : App.Money(have) + " of " + App.Money(need));
         // left == 1 picks the singular, e.g. "1 more visit to" versus "2 more visits to".
         string toGo = ready ? "Reward reached" : (mode2 == "visits" ? left.ToString("0", App.Inv) + " more visit" + (left == 1 ? "" : "s") : App.Money(left) + " more") + " to " + reward;
-        L(progress + "  -  " + toGo, 10f, FontStyle.Regular, App.Muted, pad, y, cw, App.S(22), ContentAlignment.MiddleLeft);
-        y += App.S(28);
+        L(progress + "  -  " + toGo, 10f, FontStyle.Regular, App.Muted, pad, y, cw, App.Scale(22), ContentAlignment.MiddleLeft);
+        y += App.Scale(28);
 
         // cool-down warning
         string cd = J.Str(ck, "cooldownUntil");
@@ -272,24 +272,24 @@ namespace DorroDor
           // An unparsable cool-down time is shown as the raw server text rather than dropping the
           // warning.
           if (DateTime.TryParse(cd, App.Inv, System.Globalization.DateTimeStyles.None, out dt)) was = dt.ToString("h:mm tt"); else was = cd;
-          L("Already got a visit a short time ago - this one will NOT count (next one after " + was + ").", 10f, FontStyle.Bold, App.Warn, pad, y, cw, App.S(42), ContentAlignment.MiddleLeft);
-          y += App.S(46);
+          L("Already got a visit a short time ago - this one will NOT count (next one after " + was + ").", 10f, FontStyle.Bold, App.Warn, pad, y, cw, App.Scale(42), ContentAlignment.MiddleLeft);
+          y += App.Scale(46);
         }
 
         // reward block when ready
         if (ready)
         {
-          Panel rw = new Panel { BackColor = App.OkSoft, Bounds = new Rectangle(pad, y, cw, rewardChoice == null ? App.S(132) : App.S(44)) };
+          Panel rw = new Panel { BackColor = App.OkSoft, Bounds = new Rectangle(pad, y, cw, rewardChoice == null ? App.Scale(132) : App.Scale(44)) };
           Controls.Add(rw);
           if (rewardChoice == null)
           {
-            rw.Controls.Add(new Label { Text = "★ REWARD READY: " + reward, Font = new Font("Segoe UI", 14, FontStyle.Bold), ForeColor = App.Ok, Bounds = new Rectangle(App.S(8), App.S(6), cw - App.S(16), App.S(30)), TextAlign = ContentAlignment.MiddleCenter, UseMnemonic = false });
-            rw.Controls.Add(new Label { Text = "Give it in your POS, then tap:", ForeColor = App.Ink, Bounds = new Rectangle(App.S(8), App.S(36), cw - App.S(16), App.S(24)), TextAlign = ContentAlignment.MiddleCenter });
-            int bwr = (cw - App.S(24)) / 2;
+            rw.Controls.Add(new Label { Text = "★ REWARD READY: " + reward, Font = new Font("Segoe UI", 14, FontStyle.Bold), ForeColor = App.Ok, Bounds = new Rectangle(App.Scale(8), App.Scale(6), cw - App.Scale(16), App.Scale(30)), TextAlign = ContentAlignment.MiddleCenter, UseMnemonic = false });
+            rw.Controls.Add(new Label { Text = "Give it in your POS, then tap:", ForeColor = App.Ink, Bounds = new Rectangle(App.Scale(8), App.Scale(36), cw - App.Scale(16), App.Scale(24)), TextAlign = ContentAlignment.MiddleCenter });
+            int bwr = (cw - App.Scale(24)) / 2;
             // Choosing a reward only changes local state; it is sent to the server only as
             // rewardGiven on save, and "kept" sends false like no choice.
-            B("REWARD GIVEN", App.Ok, Color.White, App.S(8), App.S(66), bwr, App.S(56), delegate { rewardChoice = "given"; Render(); }, 11.5f, rw);
-            B("KEEP FOR\nNEXT TIME", Color.FromArgb(233, 237, 243), App.Ink, App.S(16) + bwr, App.S(66), bwr, App.S(56), delegate { rewardChoice = "kept"; Render(); }, 10.5f, rw);
+            B("REWARD GIVEN", App.Ok, Color.White, App.Scale(8), App.Scale(66), bwr, App.Scale(56), delegate { rewardChoice = "given"; Render(); }, 11.5f, rw);
+            B("KEEP FOR\nNEXT TIME", Color.FromArgb(233, 237, 243), App.Ink, App.Scale(16) + bwr, App.Scale(66), bwr, App.Scale(56), delegate { rewardChoice = "kept"; Render(); }, 10.5f, rw);
           }
           else
           {
@@ -302,22 +302,22 @@ namespace DorroDor
             // Tapping the summary clears the choice and brings the two buttons back.
             rw.Controls[0].Click += delegate { rewardChoice = null; Render(); };
           }
-          y += rw.Height + App.S(8);
+          y += rw.Height + App.Scale(8);
         }
 
         // order total
         if (askTotal)
         {
-          L("Order total from your POS", 10f, FontStyle.Regular, App.Muted, pad, y, cw, App.S(22), ContentAlignment.MiddleLeft);
-          y += App.S(22);
+          L("Order total from your POS", 10f, FontStyle.Regular, App.Muted, pad, y, cw, App.Scale(22), ContentAlignment.MiddleLeft);
+          y += App.Scale(22);
           totalBox = new Label
           {
             Font = new Font("Segoe UI", 20f, FontStyle.Bold), BorderStyle = BorderStyle.FixedSingle,
-            Bounds = new Rectangle(pad, y, cw, App.S(48)), TextAlign = ContentAlignment.MiddleRight,
+            Bounds = new Rectangle(pad, y, cw, App.Scale(48)), TextAlign = ContentAlignment.MiddleRight,
             BackColor = Color.White
           };
           Controls.Add(totalBox);
-          y += App.S(54);
+          y += App.Scale(54);
           int keyY = y;
           string[] keys = { "7", "8", "9", "BK", "4", "5", "6", ".", "1", "2", "3", "0" };
           y = Keypad(keyY, keys, delegate(string k) { Type(k); });
@@ -325,25 +325,25 @@ namespace DorroDor
 
         // With a cool-down the button still saves; only its wording changes, because the server
         // does not count the visit.
-        saveBtn = B(busy ? "SAVING..." : (cd != "" ? "OK (NO VISIT)" : "SAVE VISIT"), App.Brand, Color.White, pad, y + App.S(4), cw, App.S(56), Save, 14, null);
-        y += App.S(66);
+        saveBtn = B(busy ? "SAVING..." : (cd != "" ? "OK (NO VISIT)" : "SAVE VISIT"), App.Brand, Color.White, pad, y + App.Scale(4), cw, App.Scale(56), Save, 14, null);
+        y += App.Scale(66);
       }
 
       if (error != "")
       {
-        L(error, 10f, FontStyle.Bold, Color.FromArgb(179, 38, 30), pad, y, cw, App.S(40), ContentAlignment.MiddleLeft);
-        y += App.S(42);
+        L(error, 10f, FontStyle.Bold, Color.FromArgb(179, 38, 30), pad, y, cw, App.Scale(40), ContentAlignment.MiddleLeft);
+        y += App.Scale(42);
       }
 
       // false keeps the current error on screen while refreshing the boxes and button states.
       Typed(false);
 
-      Height = y + App.S(6);
+      Height = y + App.Scale(6);
       Rectangle wa = Screen.PrimaryScreen.WorkingArea;
       // The height is capped to the working area less a margin, so a tall check-in can be cut off
       // at the bottom.
-      if (Height > wa.Height - App.S(16)) Height = wa.Height - App.S(16);
-      Location = new Point(wa.Right - Width - App.S(14), wa.Bottom - Height - App.S(14));   // bottom-right, above the taskbar
+      if (Height > wa.Height - App.Scale(16)) Height = wa.Height - App.Scale(16);
+      Location = new Point(wa.Right - Width - App.Scale(14), wa.Bottom - Height - App.Scale(14));   // bottom-right, above the taskbar
       ResumeLayout();
 
       if (!Visible) Show();
@@ -508,10 +508,10 @@ namespace DorroDor
       SuspendLayout();
       for (int i = Controls.Count - 1; i >= 0; i--) Controls[i].Dispose();
       Controls.Clear();
-      L(text, 15f, FontStyle.Bold, App.Ok, App.S(12), App.S(12), Width - App.S(24), App.S(70), ContentAlignment.MiddleCenter);
-      Height = App.S(94);
+      L(text, 15f, FontStyle.Bold, App.Ok, App.Scale(12), App.Scale(12), Width - App.Scale(24), App.Scale(70), ContentAlignment.MiddleCenter);
+      Height = App.Scale(94);
       Rectangle wa = Screen.PrimaryScreen.WorkingArea;
-      Location = new Point(wa.Right - Width - App.S(14), wa.Bottom - Height - App.S(14));
+      Location = new Point(wa.Right - Width - App.Scale(14), wa.Bottom - Height - App.Scale(14));
       ResumeLayout();
       Timer t = new Timer { Interval = 1400 };
       // The popup is hidden only if nothing new arrived meanwhile; a push or lookup during the 1.4

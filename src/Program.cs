@@ -75,7 +75,6 @@ namespace DorroDor
         /// Math.Round rounds halves to even. At Dpi 1.25, Scale(14) = 17.5, which becomes 18.
         /// </summary>
         public static int Scale(double v) { return (int)Math.Round(v * Dpi); }
-        public static int S(double v) { return Scale(v); }
 
         public static readonly Color Brand = Color.FromArgb(31, 111, 235);
         public static readonly Color Ok = Color.FromArgb(26, 143, 76);
