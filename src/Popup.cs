@@ -8,7 +8,6 @@ using Timer = System.Windows.Forms.Timer;
 
 namespace DorroDor
 {
-  using J = DictionaryReader;
   // The whole popup: a small borderless window pinned above the tray.
   //  - Mode 1 (Lookup): "Customer's phone number?" + number keypad + FIND button
   //  - Mode 2 (Checkin): the customer answer from the server (name / reward
@@ -68,7 +67,7 @@ namespace DorroDor
       }
     }
 
-    long CheckinId { get { return ck == null ? 0 : (long)J.Num(ck, "checkinId"); } }
+    long CheckinId { get { return ck == null ? 0 : (long)DictionaryReader.Num(ck, "checkinId"); } }
 
     // ---- public hooks (called on the UI thread by the server thread / tray menu) ----
 
@@ -82,7 +81,7 @@ namespace DorroDor
       if (c == null) { if (mode == Mode.Checkin) HidePopup(); return; }
       // A push counts as fresh when no sale is showing or its checkinId differs; a repeat of the
       // same check-in only refreshes the data and keeps the typed total and reward choice.
-      bool fresh = mode != Mode.Checkin || (long)J.Num(c, "checkinId") != CheckinId;
+      bool fresh = mode != Mode.Checkin || (long)DictionaryReader.Num(c, "checkinId") != CheckinId;
       ck = c;
       if (fresh)
       {
@@ -90,7 +89,7 @@ namespace DorroDor
         rewardChoice = null;
         error = "";
         mode = Mode.Checkin;
-        try { (J.Bool(c, "ready") ? SystemSounds.Exclamation : SystemSounds.Asterisk).Play(); } catch { }
+        try { (DictionaryReader.Bool(c, "ready") ? SystemSounds.Exclamation : SystemSounds.Asterisk).Play(); } catch { }
       }
       Render();
     }
@@ -231,17 +230,17 @@ namespace DorroDor
       }
       else if (mode == Mode.Checkin && ck != null)
       {
-        string name = J.Str(ck, "name");
-        bool isNew = J.Bool(ck, "isNew"), ready = J.Bool(ck, "ready"), askTotal = J.Bool(ck, "askTotal");
-        string reward = J.Str(ck, "reward"), mode2 = J.Str(ck, "mode");
+        string name = DictionaryReader.Str(ck, "name");
+        bool isNew = DictionaryReader.Bool(ck, "isNew"), ready = DictionaryReader.Bool(ck, "ready"), askTotal = DictionaryReader.Bool(ck, "askTotal");
+        string reward = DictionaryReader.Str(ck, "reward"), mode2 = DictionaryReader.Str(ck, "mode");
         // need is at least 1 so have / need never divides by zero; e.g. have 3, need 0 gives a
         // full bar at 3.
-        double have = J.Num(ck, "have"), need = Math.Max(1, J.Num(ck, "need")), left = J.Num(ck, "left");
+        double have = DictionaryReader.Num(ck, "have"), need = Math.Max(1, DictionaryReader.Num(ck, "need")), left = DictionaryReader.Num(ck, "left");
 
         // who
         L(name != "" ? name : (isNew ? "NEW CUSTOMER" : "CUSTOMER"), 17, FontStyle.Bold, App.Ink, pad, y, cw, App.Scale(32), ContentAlignment.MiddleLeft);
         y += App.Scale(32);
-        L(App.Phone(J.Str(ck, "phone")) + (isNew ? "   - first visit" : ""), 11, FontStyle.Regular, App.Muted, pad, y, cw, App.Scale(24), ContentAlignment.MiddleLeft);
+        L(App.Phone(DictionaryReader.Str(ck, "phone")) + (isNew ? "   - first visit" : ""), 11, FontStyle.Regular, App.Muted, pad, y, cw, App.Scale(24), ContentAlignment.MiddleLeft);
         y += App.Scale(30);
 
         // visits + spent
@@ -249,8 +248,8 @@ namespace DorroDor
         Panel p1 = new Panel { BackColor = App.Soft, Bounds = new Rectangle(pad, y, bw, App.Scale(58)) };
         Panel p2 = new Panel { BackColor = App.Soft, Bounds = new Rectangle(pad + bw + App.Scale(8), y, bw, App.Scale(58)) };
         Controls.Add(p1); Controls.Add(p2);
-        p1.Controls.Add(new Label { Text = J.Num(ck, "visits").ToString("0", App.Inv) + "\nvisits", Font = new Font("Segoe UI", 12, FontStyle.Bold), Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, ForeColor = App.Ink });
-        p2.Controls.Add(new Label { Text = App.Money(J.Num(ck, "spent")) + "\nspent", Font = new Font("Segoe UI", 12, FontStyle.Bold), Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, ForeColor = App.Ink });
+        p1.Controls.Add(new Label { Text = DictionaryReader.Num(ck, "visits").ToString("0", App.Inv) + "\nvisits", Font = new Font("Segoe UI", 12, FontStyle.Bold), Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, ForeColor = App.Ink });
+        p2.Controls.Add(new Label { Text = App.Money(DictionaryReader.Num(ck, "spent")) + "\nspent", Font = new Font("Segoe UI", 12, FontStyle.Bold), Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, ForeColor = App.Ink });
         y += App.Scale(66);
 
         // progress
@@ -264,7 +263,7 @@ namespace DorroDor
         y += App.Scale(28);
 
         // cool-down warning
-        string cd = J.Str(ck, "cooldownUntil");
+        string cd = DictionaryReader.Str(ck, "cooldownUntil");
         if (cd != "")
         {
           DateTime dt;
@@ -387,7 +386,7 @@ namespace DorroDor
       if (saveBtn != null && ck != null)
       {
         double t;
-        bool need = J.Bool(ck, "askTotal");
+        bool need = DictionaryReader.Bool(ck, "askTotal");
         // When askTotal is set, SAVE needs a total above zero; "0." or "0.00" keep it disabled.
         saveBtn.Enabled = (!busy && (!need || (double.TryParse(total, System.Globalization.NumberStyles.Float, App.Inv, out t) && t > 0)));
       }
@@ -399,7 +398,7 @@ namespace DorroDor
       char c = e.KeyChar;
       // askTotal false in Checkin mode ignores typed keys, so digits are not sent to the phone
       // number.
-      if (mode == Mode.Checkin && J.Bool(ck, "askTotal"))
+      if (mode == Mode.Checkin && DictionaryReader.Bool(ck, "askTotal"))
       {
         if (char.IsDigit(c)) Type(c.ToString());
         else if (c == '.' || c == ',') Type(".");
@@ -471,7 +470,7 @@ namespace DorroDor
       double tv = 0;
       // A total that does not parse aborts silently; the save button is already disabled for it,
       // so this only guards the Enter key path.
-      if (J.Bool(ck, "askTotal") && !double.TryParse(total, System.Globalization.NumberStyles.Float, App.Inv, out tv)) return;
+      if (DictionaryReader.Bool(ck, "askTotal") && !double.TryParse(total, System.Globalization.NumberStyles.Float, App.Inv, out tv)) return;
       bool gave = (rewardChoice == "given");
       // The id and the values are captured on the UI thread, because HidePopup or a new push can
       // change ck before the worker runs.

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 
 namespace DorroDor
 {
-    using J = DictionaryReader;
     // The tray star and the threads behind it: one watches the server for
     // customers checking in (long-poll), another carries over sales saved
     // while the connection was down.
@@ -182,9 +181,9 @@ namespace DorroDor
                     if (token != Token) continue;
                     // The stamp from this answer is sent as "have" next time; an empty stamp asks
                     // for the current state from scratch.
-                    stamp = J.Str(resp, "stamp");
-                    Dictionary<string, object> ck = J.Obj(resp, "checkin");
-                    Dictionary<string, object> rules = J.Obj(resp, "rules");
+                    stamp = DictionaryReader.Str(resp, "stamp");
+                    Dictionary<string, object> ck = DictionaryReader.Obj(resp, "checkin");
+                    Dictionary<string, object> rules = DictionaryReader.Obj(resp, "rules");
                     // The popup and tray text belong to the screen thread, so the answer is handed
                     // over through Ui rather than touched here.
                     Ui(delegate
@@ -192,7 +191,7 @@ namespace DorroDor
                         if (!online) SetStatus(true);
                         // Rules carry the counter name, which can change on the server side; the
                         // tip is rebuilt to show it.
-                        if (rules != null) { CounterName = J.Str(rules, "counter"); SetStatus(true); }
+                        if (rules != null) { CounterName = DictionaryReader.Str(rules, "counter"); SetStatus(true); }
                         popup.ServerSays(ck);
                     });
                 }
