@@ -151,7 +151,7 @@ namespace DorroDor
             req.Method = body == null ? "GET" : "POST";
             req.Timeout = timeoutMs; req.ReadWriteTimeout = timeoutMs;
             req.Headers["X-Device-Token"] = token ?? "";
-            req.UserAgent = "DorroDorWindows/1.0";
+            req.UserAgent = "DorroDorWindows/" + App.Version;
             if (body != null)
             {
                 var data = Encoding.UTF8.GetBytes(Json.Serialize(body));
@@ -392,7 +392,7 @@ namespace DorroDor
             using (var u = Registry.CurrentUser.CreateSubKey(UninstallKey))
             {
                 u.SetValue("DisplayName", "DorroDor");
-                u.SetValue("DisplayVersion", "1.0");
+                u.SetValue("DisplayVersion", App.Version);
                 u.SetValue("Publisher", "Torsaro");
                 u.SetValue("DisplayIcon", Exe);
                 u.SetValue("InstallLocation", App.InstallDir);

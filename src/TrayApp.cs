@@ -49,7 +49,7 @@ namespace DorroDor
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("About", null, delegate
             {
-                MessageBox.Show("DorroDor 1.0\n" + cfg.Get("store", "") + " - " + cfg.Get("counter", "") +
+                MessageBox.Show("DorroDor " + App.Version + "\n" + cfg.Get("store", "") + " - " + cfg.Get("counter", "") +
                     "\nServer: " + cfg.Get("server", "") +
                     "\nStatus: " + (unpaired ? "NOT PAIRED" : online ? "connected" : "no connection"),
                     "DorroDor");
