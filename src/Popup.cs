@@ -160,7 +160,7 @@ namespace DorroDor
       b.FlatAppearance.BorderSize = (back == App.Soft) ? 1 : 0;
       b.FlatAppearance.BorderColor = Color.FromArgb(214, 220, 228);
       b.MouseDown += delegate(object s, MouseEventArgs e) { if (e.Button == MouseButtons.Left && b.Enabled) onClick(); };
-      (parent ?? (Control)this).Controls.Add(b);
+      (parent ?? this).Controls.Add(b);
       return b;
     }
 
@@ -217,9 +217,8 @@ namespace DorroDor
         y += App.Scale(26);
         phoneBox = L("", 20f, FontStyle.Bold, App.Ink, pad, y, cw, App.Scale(44), ContentAlignment.MiddleCenter);
         y += App.Scale(50);
-        int keyY = y;
         string[] keys = { "7", "8", "9", "BK", "4", "5", "6", "CLR", "1", "2", "3", "0" };
-        y = Keypad(keyY, keys, delegate(string k)
+        y = Keypad(y, keys, delegate(string k)
         {
           if (k == "CLR") phone = ""; else if (k == "BK") { if (phone.Length > 0) phone = phone.Substring(0, phone.Length - 1); }
           else { if (phone.Length < 10) phone = phone + k; }
@@ -317,9 +316,8 @@ namespace DorroDor
           };
           Controls.Add(totalBox);
           y += App.Scale(54);
-          int keyY = y;
           string[] keys = { "7", "8", "9", "BK", "4", "5", "6", ".", "1", "2", "3", "0" };
-          y = Keypad(keyY, keys, delegate(string k) { Type(k); });
+          y = Keypad(y, keys, delegate(string k) { Type(k); });
         }
 
         // With a cool-down the button still saves; only its wording changes, because the server

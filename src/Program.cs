@@ -435,7 +435,7 @@ namespace DorroDor
                 // ping -n 4 gives about 3 s for this process to exit and release the exe before
                 // rmdir removes the folder. The working directory is Temp so that cmd does not
                 // hold InstallDir open.
-                var psi = new System.Diagnostics.ProcessStartInfo("cmd.exe",
+                var psi = new ProcessStartInfo("cmd.exe",
                     "/c ping 127.0.0.1 -n 4 >nul & rmdir /s /q \"" + App.InstallDir + "\"");
                 psi.CreateNoWindow = true; psi.UseShellExecute = false;
                 psi.WorkingDirectory = Path.GetTempPath();

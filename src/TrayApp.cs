@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
 using System.Drawing;
@@ -199,15 +198,14 @@ namespace DorroDor
                 {
                     // A 401 means the token is no longer accepted; the loop then idles on the
                     // unpaired flag instead of polling again.
-                    if (e.Code == 401) Ui(new Action(Unpaired));   // token revoked on the server
+                    if (e.Code == 401) Ui(Unpaired);   // token revoked on the server
                     Thread.Sleep(3000);
                 }
                 catch (Exception)
                 {
                     // Any other failure counts as lost connection; the check on online avoids
                     // redrawing the tip on every failed retry.
-                    Action a = delegate { if (online) SetStatus(false); };
-                    Ui(a);
+                    Ui(delegate { if (online) SetStatus(false); });
                     Thread.Sleep(5000);
                 }
             }
