@@ -231,7 +231,7 @@ namespace DorroDor
       {
         string name = DictionaryReader.Str(ck, "name");
         bool isNew = DictionaryReader.Bool(ck, "isNew"), ready = DictionaryReader.Bool(ck, "ready"), askTotal = DictionaryReader.Bool(ck, "askTotal");
-        string reward = DictionaryReader.Str(ck, "reward"), mode2 = DictionaryReader.Str(ck, "mode");
+        string reward = DictionaryReader.Str(ck, "reward"), rewardMode = DictionaryReader.Str(ck, "mode");
         // need is at least 1 so have / need never divides by zero; e.g. have 3, need 0 gives a
         // full bar at 3.
         double have = DictionaryReader.Num(ck, "have"), need = Math.Max(1, DictionaryReader.Num(ck, "need")), left = DictionaryReader.Num(ck, "left");
@@ -255,9 +255,9 @@ namespace DorroDor
         Bar bar = new Bar { Value = have / need, Bounds = new Rectangle(pad, y, cw, App.Scale(14)) };
         Controls.Add(bar);
         y += App.Scale(18);
-        string progress = (mode2 == "visits" ? have.ToString("0", App.Inv) + " of " + need.ToString("0", App.Inv) + " visits" : App.Money(have) + " of " + App.Money(need));
+        string progress = (rewardMode == "visits" ? have.ToString("0", App.Inv) + " of " + need.ToString("0", App.Inv) + " visits" : App.Money(have) + " of " + App.Money(need));
         // left == 1 picks the singular, e.g. "1 more visit to" versus "2 more visits to".
-        string toGo = ready ? "Reward reached" : (mode2 == "visits" ? left.ToString("0", App.Inv) + " more visit" + (left == 1 ? "" : "s") : App.Money(left) + " more") + " to " + reward;
+        string toGo = ready ? "Reward reached" : (rewardMode == "visits" ? left.ToString("0", App.Inv) + " more visit" + (left == 1 ? "" : "s") : App.Money(left) + " more") + " to " + reward;
         L(progress + "  -  " + toGo, 10f, FontStyle.Regular, App.Muted, pad, y, cw, App.Scale(22), ContentAlignment.MiddleLeft);
         y += App.Scale(28);
 
@@ -266,11 +266,11 @@ namespace DorroDor
         if (cd != "")
         {
           DateTime dt;
-          string was;
+          string until;
           // An unparsable cool-down time is shown as the raw server text rather than dropping the
           // warning.
-          if (DateTime.TryParse(cd, App.Inv, System.Globalization.DateTimeStyles.None, out dt)) was = dt.ToString("h:mm tt"); else was = cd;
-          L("Already got a visit a short time ago - this one will NOT count (next one after " + was + ").", 10f, FontStyle.Bold, App.Warn, pad, y, cw, App.Scale(42), ContentAlignment.MiddleLeft);
+          if (DateTime.TryParse(cd, App.Inv, System.Globalization.DateTimeStyles.None, out dt)) until = dt.ToString("h:mm tt"); else until = cd;
+          L("Already got a visit a short time ago - this one will NOT count (next one after " + until + ").", 10f, FontStyle.Bold, App.Warn, pad, y, cw, App.Scale(42), ContentAlignment.MiddleLeft);
           y += App.Scale(46);
         }
 
